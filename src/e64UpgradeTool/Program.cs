@@ -13,7 +13,7 @@ namespace e64UpgradeTool
     /// One object serves as the context for every step interface, so address, paths, version and
     /// manufacturer state are shared across steps.
     /// </summary>
-    class e64Context: IExtractUpgradeFileContext, IUploadFilesContext, IHttpVerifyFirmwareVersionContext, IHttpCheckFirmwareContext, IHttpResetContext, IWaitRestartContext
+    class e64Context: IExtractUpgradeFileContext, IUploadFilesContext, IHttpVerifyFirmwareVersionContext, IHttpCheckFirmwareContext, IHttpResetContext, IWaitRestartContext, IHttpCheckFirmwareVersionContext
     {
         public e64Context()
         {
@@ -69,6 +69,7 @@ namespace e64UpgradeTool
 
         public void Log(string logMessage)
         {
+            Console.WriteLine(logMessage);
         }
 
         /// <summary>

@@ -187,10 +187,9 @@ namespace e64UpgradeTool
                 
                 // 2. check Manufacturer
                 int _index1 = context.UpgradeFile.LastIndexOf('\\');
-                int _index2 = context.UpgradeFile.IndexOf('_');
-                // The manufacturer is the text between the last backslash and the first
-                // underscore: C:\pkg\abc_e64_ZALLANEX.zip gives "abc". An underscore earlier in
-                // the folder path makes the length negative, and Substring throws.
+                int _index2 = context.UpgradeFile.IndexOf('_', _index1);
+                // The manufacturer is the text between the last backslash and the next
+                // underscore: C:\pkg\abc_e64_ZALLANEX.zip gives "abc".
                 string _manu = context.UpgradeFile.Substring(_index1 + 1, _index2 - _index1 - 1);
                 if(_manu != context.ManufacturerName)
                 {
