@@ -375,13 +375,14 @@ namespace e64UpgradeTool
                         int pos = resources[i].LastIndexOf('.');
                         pos = resources[i].LastIndexOf('.', pos - 1);
 
-                        var outFile = System.IO.File.Open(upgradePath + "\\" + resources[i].Substring(pos+1), System.IO.FileMode.CreateNew);
-                        while ((bytesRead = inFile.Read(buffer, 0, 4096)) > 0)
+                        using (inFile)
+                        using (var outFile = System.IO.File.Open(upgradePath + "\\" + resources[i].Substring(pos+1), System.IO.FileMode.CreateNew))
                         {
-                            outFile.Write(buffer, 0, bytesRead);
+                            while ((bytesRead = inFile.Read(buffer, 0, 4096)) > 0)
+                            {
+                                outFile.Write(buffer, 0, bytesRead);
+                            }
                         }
-                        outFile.Close();
-                        inFile.Close();
                     }
                     catch
                     {

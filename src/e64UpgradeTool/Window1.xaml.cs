@@ -167,6 +167,9 @@ namespace e64UpgradeTool
 
             else if (context.checkVersion == true)
             {
+                // Taken before any dialog: a dialog's nested loop keeps ticking, and a second
+                // tick must not ask again.
+                context.checkVersion = false;
                 if (context.versionValid == false)
                 {
                     // No readable version: the user may still choose to upgrade.
@@ -248,6 +251,7 @@ namespace e64UpgradeTool
             }
             if (context.verifyVersion)
             {
+                context.verifyVersion = false;
                 byte[] version = context.Version;
                 
                 if (context.versionValid == false)

@@ -39,21 +39,23 @@ namespace Bratazo.Tools
 
                 // Package.Open reads System.IO.Packaging packages only and opens read/write here,
                 // so a read-only or non-package file throws and the step fails.
-                Package _pack = Package.Open(context.UpgradeFile, FileMode.Open);
-                foreach (PackagePart part in _pack.GetParts())
+                using (Package _pack = Package.Open(context.UpgradeFile, FileMode.Open))
                 {
-                    int bytesRead;
-                    byte[] buffer = new byte[4096];
-                    FileStream fileStreamOut = File.Open(
-                        context.UploadPath + "\\" + part.Uri.OriginalString.Substring(1), FileMode.Create);
-                    Stream from = part.GetStream();
-                    while ((bytesRead = from.Read(buffer, 0, 4096)) > 0)
+                    foreach (PackagePart part in _pack.GetParts())
                     {
-                        fileStreamOut.Write(buffer, 0, bytesRead);
+                        int bytesRead;
+                        byte[] buffer = new byte[4096];
+                        using (FileStream fileStreamOut = File.Open(
+                            context.UploadPath + "\\" + part.Uri.OriginalString.Substring(1), FileMode.Create))
+                        using (Stream from = part.GetStream())
+                        {
+                            while ((bytesRead = from.Read(buffer, 0, 4096)) > 0)
+                            {
+                                fileStreamOut.Write(buffer, 0, bytesRead);
+                            }
+                        }
                     }
-                    fileStreamOut.Close();
                 }
-                _pack.Close();
 
                 res = true;
                 time = EstimatedTime();
