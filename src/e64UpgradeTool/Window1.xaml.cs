@@ -181,7 +181,7 @@ namespace e64UpgradeTool
                 byte[] version = context.Version;
                 
                 // 1. check RSI string
-                if(version[0] != (byte) 0x08)
+                if(version[0] != 0x08)
                 {
                     MessageBox.Show("No Dali e64\nUpgrade not applicable", "Current Firmware Version", MessageBoxButton.OK, MessageBoxImage.Exclamation);
                     context.VersionChecked(false);
@@ -203,7 +203,6 @@ namespace e64UpgradeTool
                 
                 // 3. check application version
                 string strVersion = "[" + version[1].ToString() + "] " + version[2].ToString() + "." + version[3].ToString();
-                string strUpgrade = Assembly.GetExecutingAssembly().GetName().Version.ToString();
                 
                 // Upgrade Device?
                 if (version[1]==1 || version[1]==2)
@@ -260,20 +259,20 @@ namespace e64UpgradeTool
                     // partial and full packages. Both count as not verified.
                     if (context.UpgradeFile.Contains("partial"))
                     {
-                        MessageBoxResult res_version = MessageBox.Show("Version not available\nPlease check device", "Verify Firmware Version", MessageBoxButton.OK, MessageBoxImage.Exclamation);
+                        MessageBox.Show("Version not available\nPlease check device", "Verify Firmware Version", MessageBoxButton.OK, MessageBoxImage.Exclamation);
                         context.VersionVerified(false);
                         return;
                     }
                     else
                     {
-                        MessageBoxResult res_version = MessageBox.Show("Device has been set to default. Please, reprogram with ETS", "Verify Firmware Version", MessageBoxButton.OK, MessageBoxImage.Exclamation);
+                        MessageBox.Show("Device has been set to default. Please, reprogram with ETS", "Verify Firmware Version", MessageBoxButton.OK, MessageBoxImage.Exclamation);
                         context.VersionVerified(false);
                         return;
                     }
                 }
 
                 // 1. check RSI string
-                if(version[0] != (byte) 0x08)
+                if(version[0] != 0x08)
                 {
                     MessageBox.Show("No Dali e64\nPlease check device", "Verify Firmware Version", MessageBoxButton.OK, MessageBoxImage.Exclamation);
                     context.VersionVerified(false);
