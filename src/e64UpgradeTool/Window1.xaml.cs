@@ -122,7 +122,7 @@ namespace e64UpgradeTool
         /// Polls the worker from the UI thread. It updates the bar and label and answers the check
         /// and verify requests with dialogs, one decision per tick.
         /// </summary>
-        private void dispatcherTimer_Tick(object send, EventArgs e)
+        private void dispatcherTimer_Tick(object sender, EventArgs e)
         {
             string _error = null;
             bool res = true;
